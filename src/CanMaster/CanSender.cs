@@ -23,7 +23,7 @@ public sealed class CanSender {
     private const int EINTR = 4;
 
     /// <summary>Outcome of the realtime-scheduling attempt; set by <see cref="Run"/> on its thread.</summary>
-    private volatile string _rtStatus = "pending";
+    private volatile string? _rtStatus = "pending";
 
     public CanSender(CanTxBatch batch, Statistics stats, int payloadBytes,
                      bool realtime, int rtPriority) {
@@ -38,7 +38,7 @@ public sealed class CanSender {
     public IReadOnlyDictionary<int, long> ErrnoCounts => _errnoCounts;
 
     /// <summary>"pending" until the TX thread attempted realtime: null = SCHED_FIFO engaged.</summary>
-    public string RealtimeStatus => _rtStatus;
+    public string? RealtimeStatus => _rtStatus;
 
     public void Run(CancellationToken token) {
         // Attempt realtime scheduling on the TX thread before entering the loop
