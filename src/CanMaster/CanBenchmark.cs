@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CanCommon;
@@ -78,9 +79,7 @@ public sealed class CanBenchmark {
         return 0;
     }
 
-    private void PrintErrnoBreakdown(RunLogger log,
-                                     System.Collections.Generic.IReadOnlyDictionary<int, long> errnos)
-    {
+    private void PrintErrnoBreakdown(RunLogger log, IReadOnlyDictionary<int, long> errnos) {
         // Nothing is printed when every send succeeded or only failed with EINTR.
         if (errnos.Count == 0) return;
         log.Line("");
@@ -169,7 +168,7 @@ public sealed class CanBenchmark {
 
         log.Line($"TX errors          : {s.Errors}");
 
-        log.Summary(new System.Collections.Generic.Dictionary<string, string> {
+        log.Summary(new Dictionary<string, string> {
             ["role"]                   = "master",
             ["interface"]              = _opt.Interface,
             ["bitrate"]                = _opt.Bitrate.ToString(),
