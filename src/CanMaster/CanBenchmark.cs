@@ -159,12 +159,12 @@ public sealed class CanBenchmark {
 
         // canbusload-style line (interface@bitrate + fps/bits/bits/load) enabling direct
         // side-by-side comparison of SocketCAN bytes vs. on-wire bits.
-        double busLoad  = s.FramesPerSecond * busBitsWorst;
-        // Payload bits per second, compared against the on-wire bits in busLoad to show framing
+        double busBitsPerSecond  = s.FramesPerSecond * busBitsWorst;
+        // Payload bits per second, compared against the on-wire bits per second to show framing
         // overhead.
-        double dataLoad = s.FramesPerSecond * _opt.Dlc * 8.0;
+        double dataBitsPerSecond = s.FramesPerSecond * _opt.Dlc * 8.0;
 
-        log.Line($"canbusload-style   : {_opt.Interface}@{_opt.Bitrate}  {s.FramesPerSecond,7:0}  {busLoad,9:0}  {dataLoad,9:0}  {loadW,3:0}%");
+        log.Line($"canbusload-style   : {_opt.Interface}@{_opt.Bitrate}  {s.FramesPerSecond,7:0}  {busBitsPerSecond,9:0}  {dataBitsPerSecond,9:0}  {loadW,3:0}%");
 
         log.Line($"TX errors          : {s.Errors}");
 
